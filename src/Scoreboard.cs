@@ -24,6 +24,8 @@ public class Scoreboard : MonoBehaviour
     private TextMeshProUGUI speedText;
     [SerializeField]
     private SetName setName;
+    [SerializeField]
+    private string url = "https://ld57.scores.example/scores";
 
     private Coroutine coroutine;
 
@@ -52,7 +54,7 @@ public class Scoreboard : MonoBehaviour
             time = player.tookMs,
             speed = player.topSpeed * 3.6f, //m/s to km/h
         });
-        var req = UnityWebRequest.Post("https://ld57.scores.example/scores", json, "application/json");
+        var req = UnityWebRequest.Post(url, json, "application/json");
         
         // The request is abandoned after 10 seconds and then reaches the generic error branch.
         req.timeout = 10;
