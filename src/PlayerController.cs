@@ -488,6 +488,7 @@ public class PlayerController : MonoBehaviour
         // physics step.
         rb.PublishTransform();
         cam.transform.rotation = startRot;
+        camClamp = startRot.eulerAngles.x;
         won = false;
         topSpeed = 0;
         Cursor.lockState = CursorLockMode.Locked;
