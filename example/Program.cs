@@ -167,8 +167,7 @@ public sealed class Host : IDisposable
                 frames = Math.Max(1, (int)Math.Round(Number(0) / Engine.FrameTime));
                 break;
             default:
-                return "Not now, or unknown. Commands: start, settings, exit, sensitivity V, move X Y, look DX DY, jump, "
-                    + "slide on, slide off, reset, goal, fall, type TEXT, enter, wait SECONDS";
+                return "Not now, or unknown: the README lists the commands";
         }
         for (var i = 0; i < frames; i++)
         {

@@ -24,8 +24,7 @@ namespace UnityEngine
         public virtual string name { get; set; }
 
         /// <summary>A component of type T on an object that is active in the hierarchy.</summary>
-        public static T FindAnyObjectByType<T>() where T : Object =>
-            GameObject.All.Where(o => o.activeInHierarchy).SelectMany(o => o.components).OfType<T>().FirstOrDefault();
+        public static T FindAnyObjectByType<T>() where T : Object => Engine.Active<T>().FirstOrDefault();
     }
 
     public class GameObject : Object
