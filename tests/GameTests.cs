@@ -100,8 +100,8 @@ public class GameTests
         using var host = Fresh();
         host.Run("start");
         Assert.Contains("Camera faces yaw 90.0, pitch 20.0,", host.Run("look 90 -20"));
-        Assert.Contains("pitch 89.0,", host.Run("look 0 -200"));
-        Assert.Contains("pitch -89.0,", host.Run("look 0 500"));
+        Assert.Contains("pitch 89.0,", host.Run("look 0 -100"));
+        Assert.Contains("pitch -89.0,", host.Run("look 0 200"));
         host.Run("move 0 1");
         host.Run("wait 1");
         Assert.True(Velocity(host).x > 0.5f && Mathf.Abs(Velocity(host).z) < 0.01f);

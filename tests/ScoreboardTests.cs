@@ -75,10 +75,12 @@ public class ScoreboardTests
     public void ResetStopsAPendingSubmission()
     {
         using var host = GameTests.Fresh();
-        PlayerPrefs.SetString("name", "ABC");
+        var uid = PlayerPrefs.GetInt("uid");
         host.Run("start");
         host.Run("wait 1.1");
-        Assert.StartsWith("Panels: ScorePanel, Loading\n", host.Run("goal"));
+        RunAs(host, uid + 1, "ABC", "1.1");
+        // A refusal would reopen the name prompt in the new run, were the submission not stopped.
+        Assert.StartsWith("Panels: ScorePanel, Loading\n", RunAs(host, uid, "ABC", "1.1"));
         Assert.StartsWith("Panels: \n", host.Run("reset"));
         Assert.StartsWith("Panels: \n", host.Run("wait 1"));
     }

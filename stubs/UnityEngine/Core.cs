@@ -94,11 +94,9 @@ namespace UnityEngine
             get => parentTransform;
             set
             {
-                var world = position;
                 parentTransform?.children.Remove(this);
                 parentTransform = value;
                 value?.children.Add(this);
-                position = world;
             }
         }
 
@@ -332,7 +330,7 @@ namespace UnityEngine
             }
             coroutine.waitFor = coroutine.routine.Current;
             coroutine.frame = frames;
-            coroutine.until = Time.time + (coroutine.waitFor as WaitForSeconds)?.seconds ?? 0;
+            coroutine.until = coroutine.waitFor is WaitForSeconds wait ? Time.time + wait.seconds : 0;
         }
 
         internal static IEnumerable<T> Active<T>() =>
