@@ -15,6 +15,17 @@ public class ScoreboardTests
         return host.Run("goal");
     }
 
+    /// <summary>A started run in which another player already holds the name ABC.</summary>
+    private static Host NameHeldByAnother(out int uid)
+    {
+        var host = GameTests.Fresh();
+        uid = PlayerPrefs.GetInt("uid");
+        host.Run("start");
+        host.Run("wait 1.1");
+        RunAs(host, uid + 1, "ABC", "1.1");
+        return host;
+    }
+
     [Fact]
     public void TheNamePromptTakesThreeLettersThenSubmits()
     {
@@ -55,11 +66,7 @@ public class ScoreboardTests
     [Fact]
     public void RefusedNamesReopenThePromptAndAnUnreachableServerShowsTheError()
     {
-        using var host = GameTests.Fresh();
-        var uid = PlayerPrefs.GetInt("uid");
-        host.Run("start");
-        host.Run("wait 1.1");
-        RunAs(host, uid + 1, "ABC", "1.1");
+        using var host = NameHeldByAnother(out var uid);
         RunAs(host, uid, "ABC", "1.1");
         Assert.StartsWith("Panels: NamePanel\n[Hint] Name is already taken!\n", host.Run("wait 0.02"));
         host.Run("type a1b");
@@ -74,11 +81,7 @@ public class ScoreboardTests
     [Fact]
     public void ResetStopsAPendingSubmission()
     {
-        using var host = GameTests.Fresh();
-        var uid = PlayerPrefs.GetInt("uid");
-        host.Run("start");
-        host.Run("wait 1.1");
-        RunAs(host, uid + 1, "ABC", "1.1");
+        using var host = NameHeldByAnother(out var uid);
         // A refusal would reopen the name prompt in the new run, were the submission not stopped.
         Assert.StartsWith("Panels: ScorePanel, Loading\n", RunAs(host, uid, "ABC", "1.1"));
         Assert.StartsWith("Panels: \n", host.Run("reset"));
