@@ -25,7 +25,7 @@ public class GameTests
         Assert.StartsWith("Panels: \n", host.Run("start"));
         host.Run("move 0 1");
         Assert.Contains("[Timer] 0:03.0", host.Run("wait 3"));
-        Assert.True(host.Player.GetComponent<Rigidbody>().linearVelocity.magnitude > 1);
+        Assert.True(Velocity(host).magnitude > 1);
     }
 
     [Fact]
