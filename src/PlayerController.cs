@@ -166,8 +166,8 @@ public class PlayerController : MonoBehaviour
         rb = col.attachedRigidbody;
         cam = GetComponentInChildren<Camera>();
         // Pitch is tracked separately from the euler angles so it can be clamped to ±89 degrees
-        // without wrapping.
-        camClamp = cam.transform.rotation.eulerAngles.x;
+        // without wrapping; DeltaAngle turns an upward 355 into -5.
+        camClamp = Mathf.DeltaAngle(0, cam.transform.rotation.eulerAngles.x);
         aud = GetComponentInChildren<AudioSource>();
         distanceTilStep = distanceBetweenSteps;
         startTime = Time.time;
@@ -488,7 +488,7 @@ public class PlayerController : MonoBehaviour
         // physics step.
         rb.PublishTransform();
         cam.transform.rotation = startRot;
-        camClamp = startRot.eulerAngles.x;
+        camClamp = Mathf.DeltaAngle(0, startRot.eulerAngles.x);
         won = false;
         topSpeed = 0;
         Cursor.lockState = CursorLockMode.Locked;

@@ -28,6 +28,8 @@ public class Scoreboard : MonoBehaviour
     private string url = "https://ld57.scores.example/scores";
 
     private Coroutine coroutine;
+    // Kept so that DoReset can release it along with the coroutine.
+    private UnityWebRequest req;
 
     /// <summary>
     /// Opens the panel in its loading state; the error and results stay hidden until the request
@@ -54,7 +56,7 @@ public class Scoreboard : MonoBehaviour
             time = player.tookMs,
             speed = player.topSpeed * 3.6f, //m/s to km/h
         });
-        var req = UnityWebRequest.Post(url, json, "application/json");
+        req = UnityWebRequest.Post(url, json, "application/json");
         
         // The request is abandoned after 10 seconds and then reaches the generic error branch.
         req.timeout = 10;
@@ -143,6 +145,7 @@ public class Scoreboard : MonoBehaviour
                 error.text = "unexpected error";
             }
         }
+        req.Dispose();
         // Cleared so DoReset does not try to stop a coroutine that has already finished.
         coroutine = null;
     }
@@ -153,6 +156,7 @@ public class Scoreboard : MonoBehaviour
         if (coroutine != null)
         {
             StopCoroutine(coroutine);
+            req.Dispose();
         }
         ui.SetActive(false);
     }

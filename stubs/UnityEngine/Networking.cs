@@ -51,5 +51,10 @@ namespace UnityEngine.Networking
             }
             return new UnityWebRequestAsyncOperation { isDone = true };
         }
+
+        /// <summary>The stand-in holds nothing native to release.</summary>
+        public void Dispose()
+        {
+        }
     }
 }
