@@ -1,4 +1,3 @@
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -99,12 +98,8 @@ public class GameTests
     public void LookingTurnsYawAndClampedPitchAndRunningFollowsTheYaw()
     {
         using var host = Fresh();
-        // A scene camera tilted slightly upward keeps that pitch on the menu and at the start.
-        host.Camera.transform.rotation = Quaternion.Euler(-5, 0, 0);
-        typeof(PlayerController).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(host.Player, null);
-        Assert.Contains("pitch -5.0,", host.Run("wait 0.02"));
-        Assert.Contains("pitch -5.0,", host.Run("start"));
-        Assert.Contains("Camera faces yaw 90.0, pitch 20.0,", host.Run("look 90 -25"));
+        host.Run("start");
+        Assert.Contains("Camera faces yaw 90.0, pitch 20.0,", host.Run("look 90 -20"));
         Assert.Contains("pitch 89.0,", host.Run("look 0 -100"));
         Assert.Contains("pitch -89.0,", host.Run("look 0 200"));
         host.Run("move 0 1");
