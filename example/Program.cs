@@ -201,7 +201,7 @@ public sealed class Host : IDisposable
     }
 
     private static string Facing(Transform t) =>
-        $"yaw {t.eulerAngles.y:0.0}, pitch {(t.eulerAngles.x > 180 ? t.eulerAngles.x - 360 : t.eulerAngles.x):0.0}";
+        $"yaw {t.eulerAngles.y:0.0}, pitch {Mathf.DeltaAngle(0, t.eulerAngles.x):0.0}";
 
     private static InputAction.CallbackContext Context(object value) => new InputAction.CallbackContext(value);
 
