@@ -358,12 +358,3 @@ namespace UnityEngine
         }
     }
 }
-
-namespace UnityEngine.Serialization
-{
-    // The scripts import this namespace but use nothing in it; this keeps it present.
-    [AttributeUsage(AttributeTargets.Field)]
-    public class FormerlySerializedAsAttribute : Attribute
-    {
-    }
-}
